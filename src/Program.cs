@@ -41,6 +41,8 @@ namespace WDMyCloudOnboarder
                 // the process, so the app keeps running after logging them.
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
 
+                GlobalData.LoadStrings();
+
                 GlobalData.frm2 = new Form2();
                 GlobalData.frm3 = new Form3();                
                 GlobalData.frm4 = new Form4();
@@ -104,6 +106,7 @@ namespace WDMyCloudOnboarder
         static private bool Is64BitOS()
         {
             string systemPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
+            if (systemPath.Length == 0) return false; // Mono off Windows has no system folder
             string sys32Path = systemPath[0] + ":\\Windows\\SysWOW64";
             return System.IO.Directory.Exists(sys32Path);
         }

@@ -22,6 +22,9 @@ namespace WDMyCloudOnboarder.InstallSoftware
         //Successful install and system must reboot now - no error
         public const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
 
+        //The user cancelled the install
+        public const int ERROR_INSTALL_USEREXIT = 1602;
+
         #endregion Constants
 
         #region External Declarations
