@@ -84,6 +84,23 @@ namespace WDMyCloudOnboarder.Tests
             Assert.Equal(259u, Msi.MsiEnumRelatedProducts(upgradeCode, 0, 1, new StringBuilder(39)));
         }
 
+        [Fact]
+        public void FailedRemovalStopsBeforeInstall()
+        {
+            string older = Package("1.0.0");
+            string upgradeCode = Msi.GetPackageUpgradeCode(older);
+            using (Installer installer = new Installer())
+                installer.Install(older);
+            File.Delete(Msi.CachedInstaller(upgradeCode));
+
+            Start(Package("1.1.0"));
+            Click(GlobalData.frm3.AcceptButton);
+            WaitFor(() => GlobalData.frm5.Visible);
+
+            Assert.Equal(1619u, Msi.ExitCode);
+            Assert.Equal(new Version(1, 0, 0), Msi.GetInstalledVersion(upgradeCode));
+        }
+
         public override void Dispose()
         {
             if (ui.IsAlive)
