@@ -24,7 +24,7 @@ namespace WDMyCloudOnboarder
         /// <summary>
         /// The package that Form2 reads and Form4 installs.
         /// </summary>
-        public static string PackagePath = Path.Combine(ExeFolder, "Setup.msi");
+        public static readonly string PackagePath = Path.Combine(ExeFolder, "Setup.msi");
 
         // Read from the package by Form2. An empty UpgradeCode or a null PackageVersion means the
         // package could not be read, and a null InstalledVersion that no version is installed.

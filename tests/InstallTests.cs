@@ -50,10 +50,7 @@ namespace WDMyCloudOnboarder.Tests
         [Fact]
         public void UninstallProductRemovesIt()
         {
-            string package = Package("1.0.0");
-            string upgradeCode = Msi.GetPackageUpgradeCode(package);
-            using (Installer installer = new Installer())
-                installer.Install(package);
+            string upgradeCode = Install(Package("1.0.0"));
             string cached = Msi.CachedInstaller(upgradeCode);
 
             Msi.UninstallProduct(upgradeCode);

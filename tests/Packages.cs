@@ -39,6 +39,16 @@ namespace WDMyCloudOnboarder.Tests
             return path;
         }
 
+        /// <summary>
+        /// Installs the package through Installer, as Form4 does, and gives its upgrade code.
+        /// </summary>
+        protected static string Install(string package)
+        {
+            using (InstallSoftware.Installer installer = new InstallSoftware.Installer())
+                installer.Install(package);
+            return InstallSoftware.Msi.GetPackageUpgradeCode(package);
+        }
+
         public virtual void Dispose()
         {
             Directory.Delete(Folder, true);

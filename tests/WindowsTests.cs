@@ -71,10 +71,7 @@ namespace WDMyCloudOnboarder.Tests
         [Fact]
         public void UpgradeRemovesOlderVersionThenInstalls()
         {
-            string older = Package("1.0.0");
-            string upgradeCode = Msi.GetPackageUpgradeCode(older);
-            using (Installer installer = new Installer())
-                installer.Install(older);
+            string upgradeCode = Install(Package("1.0.0"));
 
             Start(Package("1.1.0"));
             Click(GlobalData.frm3.AcceptButton);
@@ -87,10 +84,7 @@ namespace WDMyCloudOnboarder.Tests
         [Fact]
         public void FailedRemovalStopsBeforeInstall()
         {
-            string older = Package("1.0.0");
-            string upgradeCode = Msi.GetPackageUpgradeCode(older);
-            using (Installer installer = new Installer())
-                installer.Install(older);
+            string upgradeCode = Install(Package("1.0.0"));
             File.Delete(Msi.CachedInstaller(upgradeCode));
 
             Start(Package("1.1.0"));
