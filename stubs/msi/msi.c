@@ -115,7 +115,6 @@ static gboolean send_progress(int subtype, int ticks)
     return go_on;
 }
 
-
 /* Package database */
 
 unsigned int MsiOpenDatabase(const gunichar2 *path, void *persist, LibmsiDatabase **database)
@@ -158,7 +157,6 @@ unsigned int MsiCloseHandle(GObject *handle)
     g_object_unref(handle);
     return ERROR_SUCCESS;
 }
-
 
 /* Installed products */
 
