@@ -26,6 +26,9 @@ namespace WDMyCloudOnboarder.Tests
             ui.Start();
             WaitFor(() => (GlobalData.frm2 != null) && GlobalData.frm2.Visible);
             WaitFor(() => GlobalData.frm3.Visible && !GlobalData.frm2.Visible);
+            // Visible turns true while Show is still running on the UI thread; a call through
+            // frm2, whose handle is there from the start, waits for it to end.
+            GlobalData.frm2.Invoke((MethodInvoker)delegate { });
         }
 
         private static void WaitFor(Func<bool> condition)
@@ -38,8 +41,7 @@ namespace WDMyCloudOnboarder.Tests
 
         private static void Click(IButtonControl button)
         {
-            Button b = (Button)button;
-            b.Invoke((MethodInvoker)b.PerformClick);
+            GlobalData.frm2.Invoke((MethodInvoker)((Button)button).PerformClick);
         }
 
         [Fact]
