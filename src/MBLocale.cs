@@ -25,11 +25,12 @@ namespace WDMyCloudOnboarder
 
             try
             {
-                System.IO.StreamReader sr = new StreamReader(tmxFileName);
-
-                if (sr != null)
+                using (System.IO.StreamReader sr = new StreamReader(tmxFileName))
                 {
-                    ProcessTMX(sr);
+                    if (sr != null)
+                    {
+                        ProcessTMX(sr);
+                    }
                 }
             }
             catch (Exception excpt)
@@ -54,12 +55,13 @@ namespace WDMyCloudOnboarder
                 Assembly a = this.GetType().Assembly;
                 // Null when no resource has this name; the StreamReader constructor then throws
                 // and the method returns false.
-                Stream strm = a.GetManifestResourceStream(resourceName);
-                System.IO.StreamReader sr = new StreamReader(strm);
-
-                if (sr != null)
+                using (Stream strm = a.GetManifestResourceStream(resourceName))
+                using (System.IO.StreamReader sr = new StreamReader(strm))
                 {
-                    ProcessTMX(sr);
+                    if (sr != null)
+                    {
+                        ProcessTMX(sr);
+                    }
                 }
             }
             catch (Exception excpt)
