@@ -27,8 +27,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
             Msi.MsiInstallMessage msg = (Msi.MsiInstallMessage)(messageType & Msi.MessageTypeMask);
             if (msg == Msi.MsiInstallMessage.Progress)
             {
-                int[] tmp = new int[4];
-                int[] progress = tmp;
+                int[] progress = new int[4];
                 Msi.ParseProgressString(message, ref progress);
 
                 // Field 1 is the progress subtype and field 2 its tick count.
@@ -52,7 +51,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
 
                 // Example: Current 300 of Total 1200 reports 25.
                 if (Total > 0)
-                    OnProgress((int)(100.0 * (double)Current / (double)Total));
+                    OnProgress((int)(100.0 * Current / Total));
             }
 
             if (Msi.UserCanceled)
