@@ -123,9 +123,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
         {
             Version ret = null;
 
-            var package = msiFile;
-
-            if (!string.IsNullOrEmpty(package))
+            if (!string.IsNullOrEmpty(msiFile))
             {
                 var query = "SELECT Value FROM Property WHERE Property='ProductVersion'";
 
@@ -143,7 +141,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
                     // The && chain stops at the first call that fails. Handles opened before that
                     // point stay nonzero and are closed in the finally, in reverse order of
                     // opening.
-                    if ((Msi.MsiOpenDatabase(package, IntPtr.Zero, out hDatabase) == Msi.ERROR_SUCCESS) &&
+                    if ((Msi.MsiOpenDatabase(msiFile, IntPtr.Zero, out hDatabase) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiDatabaseOpenView(hDatabase, query, out hView) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiViewExecute(hView, IntPtr.Zero) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiViewFetch(hView, out hRecord) == Msi.ERROR_SUCCESS) &&
@@ -176,9 +174,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
         {
             string ret = "";
 
-            var package = msiFile;
-
-            if (!string.IsNullOrEmpty(package))
+            if (!string.IsNullOrEmpty(msiFile))
             {
                 var query = "SELECT Value FROM Property WHERE Property='UpgradeCode'";
 
@@ -191,7 +187,7 @@ namespace WDMyCloudOnboarder.InstallSoftware
 
                 try
                 {
-                    if ((Msi.MsiOpenDatabase(package, IntPtr.Zero, out hDatabase) == Msi.ERROR_SUCCESS) &&
+                    if ((Msi.MsiOpenDatabase(msiFile, IntPtr.Zero, out hDatabase) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiDatabaseOpenView(hDatabase, query, out hView) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiViewExecute(hView, IntPtr.Zero) == Msi.ERROR_SUCCESS) &&
                         (Msi.MsiViewFetch(hView, out hRecord) == Msi.ERROR_SUCCESS) &&
