@@ -64,7 +64,7 @@ namespace WDMyCloudOnboarder
             get
             {
                 FileVersionInfo version = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                return version.FileVersion.ToString(); 
+                return version.FileVersion; 
             }
         }
 
