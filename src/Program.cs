@@ -107,8 +107,8 @@ namespace WDMyCloudOnboarder
         {
             string systemPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
             if (systemPath.Length == 0) return false; // Mono off Windows has no system folder
-            string sys32Path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(systemPath), "SysWOW64");
-            return System.IO.Directory.Exists(sys32Path);
+            string sysWow64Path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(systemPath), "SysWOW64");
+            return System.IO.Directory.Exists(sysWow64Path);
         }
 
         /// <summary>
