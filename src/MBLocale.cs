@@ -150,19 +150,19 @@ namespace WDMyCloudOnboarder
             {
                 if (_localItems != null)
                 {
-                    Dictionary<string, string> _translation = null;
-                    _localItems.TryGetValue(stringID, out _translation);
+                    Dictionary<string, string> translations = null;
+                    _localItems.TryGetValue(stringID, out translations);
 
-                    if (_translation != null)
+                    if (translations != null)
                     {
                         //Looking for string in requested language.
-                        _translation.TryGetValue(lang, out result);
+                        translations.TryGetValue(lang, out result);
 
                         //String in requested language not found, looking for string in English.
                         if (result == null)
                         {
                             Logger.Log("MBLocale:LookUpString", Logger.Severity.ERROR, "String: " + stringID + " + lang:" + lang + " not found. Defaulting to English", null);
-                            _translation.TryGetValue("EN-US", out result);
+                            translations.TryGetValue("EN-US", out result);
 
                             if (result == null)
                             {
