@@ -20,7 +20,7 @@ namespace WDMyCloudOnboarder.Tests
         {
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("MSI_STUB_PRODUCTS", Path.Combine(Folder, "products"));
-            InstallSoftware.Msi.ExitCode = 0;
+            InstallSoftware.Msi.ExitCode = InstallSoftware.Msi.ERROR_SUCCESS;
             InstallSoftware.Msi.SystemRebootRequired = false;
             InstallSoftware.Msi.UserCanceled = false;
         }
